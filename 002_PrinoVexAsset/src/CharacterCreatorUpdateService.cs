@@ -26,7 +26,8 @@ public static class CharacterCreatorUpdateService
     public static async Task<CharacterCreatorUpdate?> CheckAsync()
     {
         Exception? last = null;
-        foreach (var manifestUrl in Manifests)
+        var custom = Environment.GetEnvironmentVariable("CHARACTER_CREATOR_UPDATE_MANIFEST");
+        foreach (var manifestUrl in string.IsNullOrEmpty(custom) ? Manifests : [custom])
         {
             try
             {

@@ -222,6 +222,7 @@ public partial class MainWindow : Window
         // Restoring is skipped because every point is cleared on the next line.
         StopPreview(false);
         layers.Clear(); points.Clear(); animations.Clear(); draftKeyframes.Clear();
+        currentProjectPath = null;
         PackIdBox.Text = "nuovo-personaggio"; VersionBox.Text = "1.0.0"; CharacterIdBox.Text = "nuovo_personaggio"; NameBox.Text = "Nuovo personaggio";
         RefreshAll();
         StatusText.Text = "Nuovo progetto vuoto";
