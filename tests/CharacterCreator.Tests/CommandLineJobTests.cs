@@ -58,9 +58,7 @@ public class CommandLineJobTests
         AssetLayer layer = Assert.Single(ws.Load().Layers);
         Assert.Equal((png, "HEAD", true, 0), (layer.SourcePath, layer.Kind, layer.Visible, layer.ZIndex));
 
-        var (line, exitCode) = ws.Run("import-layer", "--file", png);
-        Assert.Equal((false, 1), (line.GetProperty("ok").GetBoolean(), exitCode));
-        Assert.Contains("Livello duplicato", line.GetProperty("error").GetString());
+        Assert.Contains("Livello duplicato", ws.Fail("import-layer", "--file", png));
     }
 
     [Fact]
@@ -78,7 +76,7 @@ public class CommandLineJobTests
         ws.Ready();
         ws.Ok("remove-layer", "--id", "head");
         Assert.Empty(ws.Load().Layers);
-        Assert.False(ws.Run("remove-layer", "--id", "head").Line.GetProperty("ok").GetBoolean());
+        ws.Fail("remove-layer", "--id", "head");
     }
 
     [Fact]
@@ -123,7 +121,7 @@ public class CommandLineJobTests
         ws.Ok("add-keyframe", "--animation", "idle", "--time-ms", "1000");
         ws.Ok("remove-keyframe", "--animation", "idle", "--time-ms", "0");
         Assert.Equal([1000], ws.Load().Animations[0].Keyframes.Select(k => k.TimeMs));
-        Assert.Contains("Keyframe non trovato", ws.Run("remove-keyframe", "--animation", "idle", "--time-ms", "0").Line.GetProperty("error").GetString());
+        Assert.Contains("Keyframe non trovato", ws.Fail("remove-keyframe", "--animation", "idle", "--time-ms", "0"));
     }
 
     [Fact]
@@ -173,7 +171,6 @@ public class CommandLineJobTests
         ws.Ok("open-gui", "--exe", exe);
         Assert.Equal(["--project", ws.Project], TestWorkspace.WaitForArgs(argsFile));
 
-        var (line, exitCode) = ws.Run("open-gui");
-        Assert.Equal((false, 1, "GUI non trovata"), (line.GetProperty("ok").GetBoolean(), exitCode, line.GetProperty("error").GetString()));
+        Assert.Equal("GUI non trovata", ws.Fail("open-gui"));
     }
 }

@@ -35,7 +35,7 @@ public class ProjectRuleTests
             CharacterProjectService.Validate(p));
         p.Version = "2.0.0-beta.1";
         Assert.DoesNotContain("Versione non SemVer.", CharacterProjectService.Validate(p));
-        Assert.False(ws.Run("build").Line.GetProperty("ok").GetBoolean());
+        ws.Fail("build");
     }
 
     [Fact]
@@ -55,9 +55,8 @@ public class ProjectRuleTests
     public void CoordinatesOutsideZeroTo768AreRefused()
     {
         ws.Ok("new");
-        var (line, exitCode) = ws.Run("add-point", "--id", "eye", "--x", "769");
-        Assert.Equal((false, 1), (line.GetProperty("ok").GetBoolean(), exitCode));
-        Assert.False(ws.Run("add-point", "--id", "eye", "--y", "-1").Line.GetProperty("ok").GetBoolean());
+        ws.Fail("add-point", "--id", "eye", "--x", "769");
+        ws.Fail("add-point", "--id", "eye", "--y", "-1");
         Assert.Empty(ws.Load().Points);
         ws.Ok("add-point", "--id", "eye", "--x", "0", "--y", "768");
     }
@@ -97,19 +96,13 @@ public class ProjectRuleTests
     [Fact]
     public void FailedCommandsPrintOkFalseWithTheReason()
     {
-        string Error(params string[] args)
-        {
-            var (line, exitCode) = TestWorkspace.RunRaw(args);
-            Assert.Equal((false, 1), (line.GetProperty("ok").GetBoolean(), exitCode));
-            return line.GetProperty("error").GetString()!;
-        }
-        Assert.Equal("Parametro obbligatorio: --project", Error("show"));
-        Assert.Equal("Comando sconosciuto: dance", Error("dance"));
+        Assert.Equal("Parametro obbligatorio: --project", TestWorkspace.FailRaw("show"));
+        Assert.Equal("Comando sconosciuto: dance", TestWorkspace.FailRaw("dance"));
         ws.Ok("new");
         string text = Path.Combine(ws.Dir, "notes.txt");
         File.WriteAllText(text, "x");
-        Assert.Equal("Sono ammessi soltanto PNG.", Error("import-layer", "--project", ws.Project, "--file", text));
-        Assert.Equal("Asset non trovato", Error("import-layer", "--project", ws.Project, "--file", Path.Combine(ws.Dir, "none.png")));
+        Assert.Equal("Sono ammessi soltanto PNG.", ws.Fail("import-layer", "--file", text));
+        Assert.Equal("Asset non trovato", ws.Fail("import-layer", "--file", Path.Combine(ws.Dir, "none.png")));
         Assert.Empty(ws.Load().Layers);
     }
 }

@@ -38,6 +38,16 @@ internal sealed class TestWorkspace
         return line.GetProperty("data");
     }
 
+    /// <summary>Runs a command that must fail, with ok false and exit code 1, and returns its error.</summary>
+    public string Fail(string command, params string[] options) => FailRaw([command, "--project", Project, .. options]);
+
+    public static string FailRaw(params string[] args)
+    {
+        var (line, exitCode) = RunRaw(args);
+        Assert.Equal((false, 1), (line.GetProperty("ok").GetBoolean(), exitCode));
+        return line.GetProperty("error").GetString()!;
+    }
+
     public string Png(string name)
     {
         string path = Path.Combine(Dir, name);
