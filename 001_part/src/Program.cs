@@ -259,8 +259,10 @@ internal class Program
                     var info = new ProcessStartInfo("python") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
                     info.ArgumentList.Add(script);
                     using Process process = Process.Start(info) ?? throw new InvalidOperationException("Python non avviato");
+                    // Both pipes are read before waiting, so a script that fills one cannot block.
+                    var errTask = process.StandardError.ReadToEndAsync();
+                    string output = process.StandardOutput.ReadToEnd(), err = errTask.Result;
                     process.WaitForExit();
-                    string output = process.StandardOutput.ReadToEnd(), err = process.StandardError.ReadToEnd();
                     // A non-zero exit reports the script's stderr as the error, but the pack and
                     // listing copied above stay in place.
                     if (process.ExitCode != 0) throw new InvalidOperationException(err);

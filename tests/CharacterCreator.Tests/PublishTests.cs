@@ -31,6 +31,17 @@ public class PublishTests
         Assert.Equal("1.0.1", Catalog(serverRoot)[first.PackId]);
     }
 
+    [Fact]
+    public void PublishDoesNotBlockOnACatalogScriptThatWritesMuch()
+    {
+        TestWorkspace ws = new TestWorkspace().Ready();
+        string script = Path.Combine(ws.Dir, "chatty_catalog.py");
+        File.WriteAllText(script, "import sys\nfor i in range(20000): print('avviso', i, file=sys.stderr)\nprint('Catalogo: 1 pack')\n");
+        var publish = Task.Run(() => ws.Ok("publish", "--server-root", Path.Combine(ws.Dir, "server"), "--catalog-script", script));
+        Assert.True(publish.Wait(TimeSpan.FromSeconds(60)), "publish hangs");
+        Assert.Equal("Catalogo: 1 pack", publish.Result.GetProperty("catalog").GetString());
+    }
+
     private static Dictionary<string, string> Catalog(string serverRoot)
         => JsonDocument.Parse(File.ReadAllText(Path.Combine(serverRoot, "catalog.json"))).RootElement.GetProperty("packs").EnumerateArray()
             .ToDictionary(p => p.GetProperty("packId").GetString()!, p => p.GetProperty("version").GetString()!);
