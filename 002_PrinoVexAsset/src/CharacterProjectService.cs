@@ -15,6 +15,9 @@ public static class CharacterProjectService
         PropertyNameCaseInsensitive = true
     };
 
+    // The scene and sound catalogs keep their camelCase keys as written.
+    private static readonly JsonSerializerOptions CamelCaseJsonOptions = new(JsonOptions) { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+
     public static WorkspaceProject Load(string path)
     {
         var project = JsonSerializer.Deserialize<WorkspaceProject>(File.ReadAllText(path), JsonOptions)
@@ -144,8 +147,8 @@ public static class CharacterProjectService
                 shapes = hasVisemeLayer ? new[] { "neutral", "open", "wide", "round" } : [],
                 timings_ms = new Dictionary<string, int>()
             });
-            WriteJson(Path.Combine(buildRoot, "scene-catalog.json"), new { sceneLabel = 92, longAbsence = new { minAbsenceHours = 4, resultMs = 8000, character = true, personaVoice = true }, assetSets = new Dictionary<string, object>() });
-            WriteJson(Path.Combine(buildRoot, "sound-catalog.json"), new { normalAssistant = new { peakCap = 0.22, maxDurationMs = 8000 }, analysis = new Dictionary<string, object>() });
+            WriteJson(Path.Combine(buildRoot, "scene-catalog.json"), new { sceneLabel = 92, longAbsence = new { minAbsenceHours = 4, resultMs = 8000, character = true, personaVoice = true }, assetSets = new Dictionary<string, object>() }, CamelCaseJsonOptions);
+            WriteJson(Path.Combine(buildRoot, "sound-catalog.json"), new { normalAssistant = new { peakCap = 0.22, maxDurationMs = 8000 }, analysis = new Dictionary<string, object>() }, CamelCaseJsonOptions);
             WriteJson(Path.Combine(buildRoot, "provenance.json"), new { provenance_id = characterId + "-face", creator_id = project.Creator.Trim(), created_at = DateTimeOffset.Now.ToString("O"), tool = "JARVIS Character Creator", user_owns_rights = true });
             File.WriteAllText(Path.Combine(buildRoot, "LICENSE.txt"), project.License.Trim());
             File.WriteAllText(Path.Combine(buildRoot, "personality", "personality.md"), "# " + project.Name.Trim() + "\n\nPersonalità modificabile dal profilo JARVIS.\n");
@@ -236,10 +239,10 @@ public static class CharacterProjectService
         return before.Points.Keys.Intersect(after.Points.Keys).ToDictionary(id => id, id => new PointValue(before.Points[id].X + (after.Points[id].X - before.Points[id].X) * amount, before.Points[id].Y + (after.Points[id].Y - before.Points[id].Y) * amount));
     }
 
-    private static void WriteJson(string path, object value)
+    private static void WriteJson(string path, object value, JsonSerializerOptions? options = null)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(value, JsonOptions));
+        File.WriteAllText(path, JsonSerializer.Serialize(value, options ?? JsonOptions));
     }
 
     private static string Sha256(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant();
