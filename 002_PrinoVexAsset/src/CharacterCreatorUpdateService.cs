@@ -16,9 +16,9 @@ public static class CharacterCreatorUpdateService
     private static readonly string[] Manifests =
     [
         "https://update-host.example/jarvis/character-creator/manifest.json",
-        "http://203.0.113.10:8794/jarvis/character-creator/manifest.json",
-        "http://203.0.113.11:8787/jarvis/character-creator/manifest.json",
-        "http://192.168.178.158:8787/jarvis/character-creator/manifest.json"
+        "https://203.0.113.10:8794/jarvis/character-creator/manifest.json",
+        "https://203.0.113.11:8787/jarvis/character-creator/manifest.json",
+        "https://192.168.178.158:8787/jarvis/character-creator/manifest.json"
     ];
 
     public static Version CurrentVersion => System.Reflection.Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0);
@@ -32,6 +32,8 @@ public static class CharacterCreatorUpdateService
             try
             {
                 var manifestUri = new Uri(manifestUrl);
+                // The manifest carries the package's sha256, so it is only trusted over HTTPS or from this machine.
+                if (manifestUri.Scheme != Uri.UriSchemeHttps && !manifestUri.IsLoopback) throw new InvalidDataException("Manifest aggiornamenti non cifrato.");
                 using var doc = JsonDocument.Parse(await Client.GetStringAsync(manifestUri));
                 var root = doc.RootElement;
                 if (root.GetProperty("productId").GetString() != "jarvis-character-creator")
