@@ -244,7 +244,7 @@ public partial class MainWindow : Window
     {
         var dialog = new OpenFileDialog { Title = "Apri progetto JARVIS Character Creator", Filter = "Progetto JARVIS Character Creator|*.jarvis-character-project.json|File JSON|*.json" };
         if (dialog.ShowDialog() != true) return;
-        LoadProjectFrom(dialog.FileName);
+        OpenProjectPath(dialog.FileName);
     }
 
     private void SaveProjectTo(string path)
@@ -256,8 +256,9 @@ public partial class MainWindow : Window
 
     private void LoadProjectFrom(string path)
     {
-        StopPreview(false);
         var project = CharacterProjectService.Load(path);
+        // Stopped only once the file has loaded: a failed load leaves the preview running on the current project.
+        StopPreview(false);
         PackIdBox.Text = project.PackId;
         VersionBox.Text = project.Version;
         CharacterIdBox.Text = project.CharacterId;
@@ -543,7 +544,7 @@ public partial class MainWindow : Window
         var script = Path.Combine(projectRoot, "tools", "build_character_catalog.py");
         // Runs the catalog script synchronously on the UI thread. A nonzero exit code becomes an
         // exception carrying stderr, which BuildAndMaybePublish_Click shows in the status line.
-        var process = Process.Start(new ProcessStartInfo("python", $"\"{script}\"") { WorkingDirectory = projectRoot, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true }) ?? throw new InvalidOperationException("Python non avviato");
+        using var process = Process.Start(new ProcessStartInfo("python", $"\"{script}\"") { WorkingDirectory = projectRoot, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true }) ?? throw new InvalidOperationException("Python non avviato");
         // Stderr is read asynchronously while stdout is read to the end. Reading both pipes one
         // after the other can hang if the child fills the pipe that is not being read.
         var errorTask = process.StandardError.ReadToEndAsync();
