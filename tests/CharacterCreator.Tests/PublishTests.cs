@@ -32,14 +32,14 @@ public class PublishTests
     }
 
     [Fact]
-    public void PublishDoesNotBlockOnACatalogScriptThatWritesMuch()
+    public async Task PublishDoesNotBlockOnACatalogScriptThatWritesMuch()
     {
         TestWorkspace ws = new TestWorkspace().Ready();
         string script = Path.Combine(ws.Dir, "chatty_catalog.py");
         File.WriteAllText(script, "import sys\nfor i in range(20000): print('avviso', i, file=sys.stderr)\nprint('Catalogo: 1 pack')\n");
         var publish = Task.Run(() => ws.Ok("publish", "--server-root", Path.Combine(ws.Dir, "server"), "--catalog-script", script));
-        Assert.True(publish.Wait(TimeSpan.FromSeconds(60)), "publish hangs");
-        Assert.Equal("Catalogo: 1 pack", publish.Result.GetProperty("catalog").GetString());
+        Assert.True(await Task.WhenAny(publish, Task.Delay(TimeSpan.FromSeconds(60))) == publish, "publish hangs");
+        Assert.Equal("Catalogo: 1 pack", (await publish).GetProperty("catalog").GetString());
     }
 
     private static Dictionary<string, string> Catalog(string serverRoot)
