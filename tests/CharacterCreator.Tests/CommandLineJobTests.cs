@@ -157,9 +157,8 @@ public class CommandLineJobTests
         string[] entries = archive.Entries.Select(e => e.FullName.Replace('\\', '/')).ToArray();
         Assert.Subset(entries.ToHashSet(), new HashSet<string> { "character-manifest.json", "pack-index.json", "face/rig.json", "face/animations.json", "assets/head.png" });
         // The scene and sound catalogs keep their camelCase keys.
-        JsonElement Entry(string name) { using Stream stream = archive.GetEntry(name)!.Open(); return JsonDocument.Parse(stream).RootElement.Clone(); }
-        Assert.Equal(4, Entry("scene-catalog.json").GetProperty("longAbsence").GetProperty("minAbsenceHours").GetInt32());
-        Assert.Equal(0.22, Entry("sound-catalog.json").GetProperty("normalAssistant").GetProperty("peakCap").GetDouble());
+        Assert.Equal(4, TestWorkspace.ZipJson(archive, "scene-catalog.json").GetProperty("longAbsence").GetProperty("minAbsenceHours").GetInt32());
+        Assert.Equal(0.22, TestWorkspace.ZipJson(archive, "sound-catalog.json").GetProperty("normalAssistant").GetProperty("peakCap").GetDouble());
         string listing = File.ReadAllText(Path.Combine(Path.GetDirectoryName(zip)!, "listing.json"));
         Assert.Equal("Demo", JsonDocument.Parse(listing).RootElement.GetProperty("title").GetString());
     }

@@ -85,8 +85,7 @@ public class ProjectRuleTests
         }
         string zip = ws.Ok("build", "--output", Path.Combine(ws.Dir, "out")).GetProperty("output").GetString()!;
         using ZipArchive archive = ZipFile.OpenRead(zip);
-        using Stream json = archive.GetEntry("face/animations.json")!.Open();
-        var eyeAtQuarter = JsonDocument.Parse(json).RootElement.GetProperty("animations").EnumerateArray().ToDictionary(
+        var eyeAtQuarter = TestWorkspace.ZipJson(archive, "face/animations.json").GetProperty("animations").EnumerateArray().ToDictionary(
             a => a.GetProperty("id").GetString()!,
             a => a.GetProperty("samples")[1].GetProperty("points").GetProperty("eye").GetProperty("x").GetDouble());
         Assert.Equal(0.25, eyeAtQuarter["linear"], 6);

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json;
 using PrinoVex.Asset;
 
@@ -66,6 +67,13 @@ internal sealed class TestWorkspace
     }
 
     public WorkspaceProject Load() => CharacterProjectService.Load(Project);
+
+    /// <summary>The JSON file NAME inside a built pack.</summary>
+    public static JsonElement ZipJson(ZipArchive archive, string name)
+    {
+        using Stream stream = archive.GetEntry(name)!.Open();
+        return JsonDocument.Parse(stream).RootElement.Clone();
+    }
 
     /// <summary>A shell script that writes its arguments, one a line, to argsFile.</summary>
     public static string Recorder(string argsFile)
