@@ -1,4 +1,4 @@
-using global::PrinoVex.Asset;
+using PrinoVex.Asset;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -68,14 +68,14 @@ internal class Program
                     WorkspaceProject p = CharacterProjectService.Load(file);
                     // Only the options actually given are changed; everything else keeps its
                     // stored value.
-                    if (options.TryGetValue("pack-id", out string? v1)) p.PackId = v1;
-                    if (options.TryGetValue("version", out string? v2)) p.Version = v2;
-                    if (options.TryGetValue("character-id", out string? v3)) p.CharacterId = v3;
-                    if (options.TryGetValue("name", out string? v4)) p.Name = v4;
-                    if (options.TryGetValue("aliases", out string? v5)) p.Aliases = v5;
-                    if (options.TryGetValue("summary", out string? v6)) p.Summary = v6;
-                    if (options.TryGetValue("creator", out string? v7)) p.Creator = v7;
-                    if (options.TryGetValue("license", out string? v8)) p.License = v8;
+                    if (options.TryGetValue("pack-id", out string? packId)) p.PackId = packId;
+                    if (options.TryGetValue("version", out string? version)) p.Version = version;
+                    if (options.TryGetValue("character-id", out string? characterId)) p.CharacterId = characterId;
+                    if (options.TryGetValue("name", out string? name)) p.Name = name;
+                    if (options.TryGetValue("aliases", out string? aliases)) p.Aliases = aliases;
+                    if (options.TryGetValue("summary", out string? summary)) p.Summary = summary;
+                    if (options.TryGetValue("creator", out string? creator)) p.Creator = creator;
+                    if (options.TryGetValue("license", out string? license)) p.License = license;
                     CharacterProjectService.Save(file, p);
                     Emit(true, "set-metadata", new { p.PackId, p.Version, p.CharacterId, p.Name });
                     break;
@@ -104,15 +104,15 @@ internal class Program
                     string file = Required(options, "project");
                     string id = Required(options, "id");
                     WorkspaceProject p = CharacterProjectService.Load(file);
-                    AssetLayer? y = p.Layers?.FirstOrDefault(x => x.Id == id);
-                    if (y == null) throw new InvalidOperationException($"Livello non trovato: {id}");
-                    if (options.TryGetValue("kind", out string? kind)) y.Kind = kind.ToUpperInvariant();
+                    AssetLayer? layer = p.Layers?.FirstOrDefault(x => x.Id == id);
+                    if (layer == null) throw new InvalidOperationException($"Livello non trovato: {id}");
+                    if (options.TryGetValue("kind", out string? kind)) layer.Kind = kind.ToUpperInvariant();
                     // A z or visible value that fails to parse leaves the existing value
                     // unchanged.
-                    if (options.TryGetValue("z", out string? z) && int.TryParse(z, out int zi)) y.ZIndex = zi;
-                    if (options.TryGetValue("visible", out string? visible) && bool.TryParse(visible, out bool vis)) y.Visible = vis;
+                    if (options.TryGetValue("z", out string? z) && int.TryParse(z, out int zi)) layer.ZIndex = zi;
+                    if (options.TryGetValue("visible", out string? visible) && bool.TryParse(visible, out bool vis)) layer.Visible = vis;
                     CharacterProjectService.Save(file, p);
-                    Emit(true, "set-layer", new { y.Id, y.Kind, y.ZIndex, y.Visible });
+                    Emit(true, "set-layer", new { layer.Id, layer.Kind, layer.ZIndex, layer.Visible });
                     break;
                 }
                 case "remove-layer":
