@@ -78,7 +78,7 @@ public static class CharacterCreatorUpdateService
         if (actual != update.Sha256) throw new InvalidDataException("SHA-256 aggiornamento non corrispondente.");
         var staging = Path.Combine(root, "staging");
         Directory.CreateDirectory(staging);
-        using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
+        using (var archive = ZipFile.OpenRead(zip))
         {
             foreach (var entry in archive.Entries)
             {
