@@ -10,7 +10,7 @@ class Program
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Arguments come as "--key value" pairs with case-insensitive keys. A later duplicate
         // overwrites an earlier one, and a trailing flag with no value is dropped.
-        for (int i = 0; i < args.Length; i += 1) if (args[i].StartsWith("--") && i + 1 < args.Length) values[args[i][2..]] = args[++i];
+        for (int i = 0; i < args.Length; i++) if (args[i].StartsWith("--") && i + 1 < args.Length) values[args[i][2..]] = args[++i];
         string source = Path.GetFullPath(values["source"]);
         string target = Path.GetFullPath(values["target"]);
         int pid = int.Parse(values["pid"]);
